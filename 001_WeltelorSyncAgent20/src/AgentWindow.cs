@@ -86,8 +86,8 @@ sealed class AgentWindow : Window {
                 if (trayIcon != null) trayIcon.ShowBalloonTip(1800, "WELTELOR Conector Mini", "El agente continúa funcionando en segundo plano.", System.Windows.Forms.ToolTipIcon.Info);
             }
         };
-        // Only the tray menu's exit item sets allowExit. Any other close request is cancelled and
-        // only hides the window, so the agent keeps running.
+        // Only the tray menu's exit item and the screenshot capture set allowExit. Any
+        // other close request is cancelled and only hides the window, so the agent keeps running.
         Closing += delegate(object sender, System.ComponentModel.CancelEventArgs e) {
             if (!allowExit) {
                 e.Cancel = true;
@@ -679,7 +679,7 @@ sealed class AgentWindow : Window {
         var items = new[] {
             new DiagnosticItem("ARK-CORE-000","Servicio local","El agente está funcionando correctamente.","Ninguna acción necesaria.",HealthLevel.Healthy,false),
             new DiagnosticItem("ARK-SQL-000","Origen SQL","NATIONALSOFT y SOFTRESTAURANT accesibles.","Ninguna acción necesaria.",HealthLevel.Healthy,true),
-            new DiagnosticItem("ARK-LIC-000","Licencia Mini", activated ? "Licencia " + ActivationStore.LicenseField("plan","Mini") + " validada con WELTELOR Cloud." : "La licencia requiere activación.", activated ? "La contraseña de control no está almacenada." : "Activa con número de control y contraseña.", activated ? HealthLevel.Healthy : HealthLevel.Critical, true),
+            new DiagnosticItem("ARK-LIC-000","Licencia Mini", activated ? "Licencia " + ActivationStore.LicenseField("plan","Mini") + " validada con WELTELOR Cloud." : "La licencia requiere activación.", activated ? "La contraseña de control no está almacenada." : "Activa con número de control y contraseña.", activated ? HealthLevel.Healthy : HealthLevel.Blocked, true),
             hasPrinter ? new DiagnosticItem("ARK-PRN-000","Impresora configurada", printer + " · " + paperWidth + " mm", "Configuración guardada.",HealthLevel.Healthy,false) : new DiagnosticItem("ARK-PRN-4001","Impresora no seleccionada","No hay salida térmica configurada.","Selecciona una impresora de 58 u 80 mm.",HealthLevel.Warning,false),
             new DiagnosticItem("ARK-CLOUD-000","Validación Cloud","Cada ticket se valida con la identidad y licencia vigente; sin Internet conserva la cola y el QR offline.","Ninguna acción necesaria.",HealthLevel.Healthy,true)
         };
@@ -1371,9 +1371,10 @@ sealed class AgentWindow : Window {
 
     /// <summary>
     /// Screenshot mode: renders the window to a PNG at the path given to the constructor, then
-    /// requests Close whether or not the capture worked.
+    /// closes the window, which ends the run, whether or not the capture worked.
     /// </summary>
     void Capture() {
+        allowExit = true;
         try {
             // At 96 DPI one pixel equals one device-independent unit, so the image has the
             // window's logical size. A zero size throws and is reported below.
