@@ -76,11 +76,15 @@ namespace WeltelorTests {
       return -1;
     }
 
-    static Dictionary<string, object> RunWorker(string controlNumber, string password, out int code, out string request) {
+    static byte[] ProtectedRequest(string controlNumber, string password) {
+      var payload = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "controlNumber", controlNumber }, { "password", password } });
+      return ProtectedData.Protect(Encoding.UTF8.GetBytes(payload), Encoding.UTF8.GetBytes("WELTELOR_MINI_ACTIVATION_REQUEST_V1"), DataProtectionScope.CurrentUser);
+    }
+
+    static Dictionary<string, object> RunWorker(byte[] requestBytes, out int code, out string request) {
       request = TempFile(".bin");
       var result = TempFile(".json");
-      var payload = new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "controlNumber", controlNumber }, { "password", password } });
-      File.WriteAllBytes(request, ProtectedData.Protect(Encoding.UTF8.GetBytes(payload), Encoding.UTF8.GetBytes("WELTELOR_MINI_ACTIVATION_REQUEST_V1"), DataProtectionScope.CurrentUser));
+      File.WriteAllBytes(request, requestBytes);
       code = ActivationStore.RunActivationWorker(request, result);
       try { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(result, Encoding.UTF8)); } finally { File.Delete(result); }
     }
@@ -88,7 +92,7 @@ namespace WeltelorTests {
     [Fact]
     public void ActivationWorkerRefusesAShortControlNumber() {
       int code; string request;
-      var result = RunWorker(" ABC1234 ", "secreto1", out code, out request);
+      var result = RunWorker(ProtectedRequest(" ABC1234 ", "secreto1"), out code, out request);
       Assert.Equal(3, code);
       Assert.Equal(false, result["ok"]);
       Assert.Equal("Ingresa un número de control y contraseña válidos.", result["message"]);
@@ -98,7 +102,7 @@ namespace WeltelorTests {
     [Fact]
     public void ActivationWorkerReportsAnUnreachableCloudAndStaysInactive() {
       int code; string request;
-      var result = RunWorker("wlt-12345678", "secreto1", out code, out request);
+      var result = RunWorker(ProtectedRequest("wlt-12345678", "secreto1"), out code, out request);
       Assert.Equal(3, code);
       Assert.Equal(false, result["ok"]);
       Assert.Equal("No fue posible contactar WELTELOR Cloud.", result["message"]);
@@ -108,11 +112,9 @@ namespace WeltelorTests {
 
     [Fact]
     public void ActivationWorkerTurnsAnUnreadableRequestIntoAResult() {
-      var request = TempFile(".bin"); var result = TempFile(".json");
-      File.WriteAllBytes(request, new byte[] { 1, 2, 3 });
-      Assert.Equal(3, ActivationStore.RunActivationWorker(request, result));
-      var values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(result, Encoding.UTF8));
-      File.Delete(result);
+      int code; string request;
+      var values = RunWorker(new byte[] { 1, 2, 3 }, out code, out request);
+      Assert.Equal(3, code);
       Assert.Equal(false, values["ok"]);
       Assert.False(string.IsNullOrWhiteSpace((string)values["message"]));
       Assert.False(File.Exists(request));
