@@ -1012,13 +1012,14 @@ sealed class AgentWindow : Window {
             startInfo.EnvironmentVariables["WELTELOR_SQL_USERNAME"]="";
             startInfo.EnvironmentVariables["WELTELOR_SQL_PASSWORD"]="";
         }
-        // Output is read to the end before waiting, so the child is never blocked on a full stdout
-        // pipe.
+        // Both streams are read in the background while waiting, so the child is never blocked on
+        // a full pipe and the 15 s limit counts from the start.
         using(var process=Process.Start(startInfo)) {
-            var output=process.StandardOutput.ReadToEnd();
-            var errors=process.StandardError.ReadToEnd();
-            // The 15 s limit counts from the point both streams have been read.
+            var outputReader=process.StandardOutput.ReadToEndAsync();
+            var errorsReader=process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(15000)) { process.Kill(); throw new TimeoutException("La preparación del almacenamiento tardó demasiado."); }
+            var output=outputReader.Result;
+            var errors=errorsReader.Result;
             // When the tool gives no stderr text, a generic message is used. Otherwise its trimmed
             // stderr becomes the exception message.
             if (process.ExitCode!=0 || output.IndexOf("\tREADY\t",StringComparison.Ordinal)<0) throw new InvalidOperationException(string.IsNullOrWhiteSpace(errors)?"No se pudo preparar el almacenamiento de facturación.":errors.Trim());
@@ -1124,11 +1125,14 @@ sealed class AgentWindow : Window {
                 startInfo.EnvironmentVariables["WELTELOR_SQL_USERNAME"] = "";
                 startInfo.EnvironmentVariables["WELTELOR_SQL_PASSWORD"] = "";
             }
-            // Only stdout is read. The tool must exit within 8 s after its output ends.
+            // Both streams are read in the background (stderr only to keep its pipe drained). The
+            // tool must exit within 8 s of its start.
             using (var process = Process.Start(startInfo)) {
-                var output = process.StandardOutput.ReadToEnd();
+                var outputReader = process.StandardOutput.ReadToEndAsync();
+                process.StandardError.ReadToEndAsync();
                 // On timeout the tool is killed, and the catch below reports the failure.
                 if (!process.WaitForExit(8000)) { process.Kill(); throw new TimeoutException("La conexión tardó demasiado."); }
+                var output = outputReader.Result;
                 if (process.ExitCode != 0) throw new InvalidOperationException("No fue posible iniciar sesión en SQL Server.");
 
                 var databases = new List<string>();
