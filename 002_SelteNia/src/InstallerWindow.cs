@@ -62,7 +62,6 @@ namespace SelteNia
                     Program.ExtractPayload(temporary);
                     return Program.Install(temporary, target, progressPath);
                 });
-                timer.Stop();
                 string text = ShowProgress(progressPath);
                 if (code == 0)
                 {
@@ -77,12 +76,12 @@ namespace SelteNia
             }
             catch (Exception error)
             {
-                timer.Stop();
                 status.Text = "No se pudo instalar: " + error.Message;
                 install.IsEnabled = true;
             }
             finally
             {
+                timer.Stop();
                 try { Directory.Delete(temporary, true); } catch { }
                 try { File.Delete(progressPath); } catch { }
             }
