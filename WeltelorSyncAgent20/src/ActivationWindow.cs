@@ -1,11 +1,9 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Web.Script.Serialization;
 
 namespace Weltelor.SyncAgent20 {
 /// <summary>
