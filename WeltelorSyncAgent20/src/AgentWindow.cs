@@ -148,24 +148,24 @@ sealed class AgentWindow : Window {
             BorderBrush = Brush("#E4E7EC"),
             BorderThickness = new Thickness(0,0,1,0)
         };
-        var rail_panel = new StackPanel { Margin = new Thickness(8,14,8,10) };
+        var railPanel = new StackPanel { Margin = new Thickness(8,14,8,10) };
         var productLogo = new Grid { Margin = new Thickness(0,0,0,14) };
         var logo = new Image { Width=40,Height=40,Stretch=Stretch.Uniform,HorizontalAlignment=HorizontalAlignment.Center,Effect=Shadow(0.14,8,0,2) };
         try { var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.UriSource = new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"weltelor-icon.png")); bitmap.EndInit(); bitmap.Freeze(); logo.Source = bitmap; } catch {}
         productLogo.Children.Add(logo);
         productLogo.ToolTip = "Agente de sincronización WELTELOR 2.0";
-        rail_panel.Children.Add(productLogo);
+        railPanel.Children.Add(productLogo);
         // These names are the keys of the navigation dictionary, and Navigate compares against
         // them. A renamed page must change in both places, and in GlyphFor too.
         foreach (var page in new[] { "Panel","Sincronización","Comprobantes","Actividad","Diagnóstico","Configuración" }) {
             var nav = NavButton(page);
             navigation[page] = nav;
-            rail_panel.Children.Add(nav);
+            railPanel.Children.Add(nav);
         }
-        rail_panel.Children.Add(new Border { Height = 1, Background = Brush("#EAECF0"), Margin = new Thickness(4,12,4,12) });
+        railPanel.Children.Add(new Border { Height = 1, Background = Brush("#EAECF0"), Margin = new Thickness(4,12,4,12) });
         var online = new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(6), Background = green, HorizontalAlignment = HorizontalAlignment.Center, ToolTip="Activo y sincronizado" };
-        rail_panel.Children.Add(online);
-        rail.Child = rail_panel;
+        railPanel.Children.Add(online);
+        rail.Child = railPanel;
         Grid.SetColumn(rail, 0);
         root.Children.Add(rail);
 
@@ -173,15 +173,15 @@ sealed class AgentWindow : Window {
         workspace.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50) });
         workspace.RowDefinitions.Add(new RowDefinition());
         var topbar = new Border { Background = Brushes.White, BorderBrush = Brush("#E4E7EC"), BorderThickness = new Thickness(0,0,0,1) };
-        var topbar_inner = new Grid { Margin = new Thickness(14,0,14,0) };
-        topbar_inner.ColumnDefinitions.Add(new ColumnDefinition());
-        topbar_inner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        topbar_inner.Children.Add(Text("WELTELOR · Sincronización 2.0", 11, FontWeights.SemiBold, ink,new Thickness(0), VerticalAlignment.Center));
+        var topbarInner = new Grid { Margin = new Thickness(14,0,14,0) };
+        topbarInner.ColumnDefinitions.Add(new ColumnDefinition());
+        topbarInner.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        topbarInner.Children.Add(Text("WELTELOR · Sincronización 2.0", 11, FontWeights.SemiBold, ink,new Thickness(0), VerticalAlignment.Center));
         var pill = StatusPill("Servicio activo", Brush("#087443"));
         pill.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(pill,1);
-        topbar_inner.Children.Add(pill);
-        topbar.Child = topbar_inner;
+        topbarInner.Children.Add(pill);
+        topbar.Child = topbarInner;
         workspace.Children.Add(topbar);
 
         content.Margin = new Thickness(14,12,14,14);
@@ -258,12 +258,12 @@ sealed class AgentWindow : Window {
 
         var banner = Card();
         banner.Margin = new Thickness(0,12,0,12);
-        var banner_inner = new Grid { Height=58 };
-        for (var i=0;i<3;i++) banner_inner.ColumnDefinitions.Add(new ColumnDefinition());
-        banner_inner.Children.Add(StatusCell("ORIGEN VINCULADO", "SOFTRESTAURANT / softrestaurant12", null, 0));
-        banner_inner.Children.Add(StatusCell("SERVICIO LOCAL", "Activo y sincronizado", green, 1));
-        banner_inner.Children.Add(StatusCell("ÚLTIMA VERIFICACIÓN", DateTime.Now.ToString("dd/MM/yyyy, hh:mm:ss tt"), null, 2));
-        banner.Child = banner_inner;
+        var bannerInner = new Grid { Height=58 };
+        for (var i=0;i<3;i++) bannerInner.ColumnDefinitions.Add(new ColumnDefinition());
+        bannerInner.Children.Add(StatusCell("ORIGEN VINCULADO", "SOFTRESTAURANT / softrestaurant12", null, 0));
+        bannerInner.Children.Add(StatusCell("SERVICIO LOCAL", "Activo y sincronizado", green, 1));
+        bannerInner.Children.Add(StatusCell("ÚLTIMA VERIFICACIÓN", DateTime.Now.ToString("dd/MM/yyyy, hh:mm:ss tt"), null, 2));
+        banner.Child = bannerInner;
         stack.Children.Add(banner);
 
         var actions = new Grid();
@@ -333,9 +333,9 @@ sealed class AgentWindow : Window {
         metrics.Children.Add(Metric("ESTADO", StateLabel(capture.State), "Seguimiento automático", green, 2));
         stack.Children.Add(metrics);
 
-        var content = new Grid();
-        content.ColumnDefinitions.Add(new ColumnDefinition { Width=new GridLength(1.18,GridUnitType.Star) });
-        content.ColumnDefinitions.Add(new ColumnDefinition());
+        var columns = new Grid();
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width=new GridLength(1.18,GridUnitType.Star) });
+        columns.ColumnDefinitions.Add(new ColumnDefinition());
 
         var previewPanel = Card();
         previewPanel.Margin=new Thickness(0,0,8,0);
@@ -358,7 +358,7 @@ sealed class AgentWindow : Window {
         paper.Child = preview;
         previewInner.Children.Add(paper);
         previewPanel.Child=previewInner;
-        content.Children.Add(previewPanel);
+        columns.Children.Add(previewPanel);
 
         var timelinePanel = Card();
         timelinePanel.Margin=new Thickness(8,0,0,0);
@@ -378,8 +378,8 @@ sealed class AgentWindow : Window {
         for (var i=0;i<states.Length;i++) timelineInner.Children.Add(TimelineStep(states[i],i<=currentIndex,i==currentIndex));
         timelinePanel.Child=timelineInner;
         Grid.SetColumn(timelinePanel,1);
-        content.Children.Add(timelinePanel);
-        stack.Children.Add(content);
+        columns.Children.Add(timelinePanel);
+        stack.Children.Add(columns);
         return Scroll(stack);
     }
 
@@ -411,14 +411,14 @@ sealed class AgentWindow : Window {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELTELOR", "SyncAgent20Mini"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELTELOR Connector")
         };
-        foreach (var item in roots) {
+        foreach (var root in roots) {
             // An unset environment variable becomes "" and is skipped here.
-            if (string.IsNullOrWhiteSpace(item)) continue;
+            if (string.IsNullOrWhiteSpace(root)) continue;
             try {
-                var snapshotDirectory = Path.Combine(item, "spool", "billing-print", "snapshots");
+                var snapshotDirectory = Path.Combine(root, "spool", "billing-print", "snapshots");
                 // A root without a snapshot directory is skipped even if it has a journal.
                 if (!Directory.Exists(snapshotDirectory)) continue;
-                var journal = Path.Combine(item, "journal", "billing-print.jsonl");
+                var journal = Path.Combine(root, "journal", "billing-print.jsonl");
                 // A missing journal leaves only the snapshot-file fallback below.
                 var lines = File.Exists(journal) ? File.ReadAllLines(journal) : new string[0];
                 var processed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -602,18 +602,18 @@ sealed class AgentWindow : Window {
                     var item = new CaptureEvent();
                     // These patterns expect no whitespace around the colon. Every line becomes an
                     // entry even if nothing matches, and an unmatched state becomes "UNKNOWN".
-                    var recordedAt = Regex.Match(lines[i], "\"recordedAt\":\"([^\"]+)\"");
+                    var recordedAtMatch = Regex.Match(lines[i], "\"recordedAt\":\"([^\"]+)\"");
                     var ticketIdMatch = Regex.Match(lines[i], "\"ticketId\":\"([^\"]+)\"");
                     var jobMatch = Regex.Match(lines[i], "\"jobId\":\"([^\"]+)\"");
-                    var state = Regex.Match(lines[i], "\"state\":\"([^\"]+)\"");
-                    var bytes = Regex.Match(lines[i], "\"bytes\":([0-9]+)");
-                    item.RecordedAt = recordedAt.Success ? recordedAt.Groups[1].Value : "";
+                    var stateMatch = Regex.Match(lines[i], "\"state\":\"([^\"]+)\"");
+                    var bytesMatch = Regex.Match(lines[i], "\"bytes\":([0-9]+)");
+                    item.RecordedAt = recordedAtMatch.Success ? recordedAtMatch.Groups[1].Value : "";
                     item.TicketId = ticketIdMatch.Success ? ticketIdMatch.Groups[1].Value : "";
                     item.JobId = jobMatch.Success ? jobMatch.Groups[1].Value : "";
-                    item.State = state.Success ? state.Groups[1].Value : "UNKNOWN";
+                    item.State = stateMatch.Success ? stateMatch.Groups[1].Value : "UNKNOWN";
                     // Without a bytes field, or with a value too large for a long, Bytes stays 0,
                     // and the row shows the empty-job text.
-                    if (bytes.Success) long.TryParse(bytes.Groups[1].Value, out item.Bytes);
+                    if (bytesMatch.Success) long.TryParse(bytesMatch.Groups[1].Value, out item.Bytes);
                     events.Add(item);
                 }
                 // A journal that yields no entries lets the next root be tried. One exception,
@@ -1194,10 +1194,10 @@ sealed class AgentWindow : Window {
         Grid.SetColumn(stack,1); grid.Children.Add(stack);
         // The action text wraps inside the fixed 220-unit column instead of being cut off with an
         // ellipsis.
-        var codeText = Text(item.Action,11,FontWeights.Medium,LevelColor(item.Level),null,VerticalAlignment.Top);
-        codeText.TextWrapping=TextWrapping.Wrap;
-        codeText.VerticalAlignment=VerticalAlignment.Center;
-        Grid.SetColumn(codeText,2); grid.Children.Add(codeText);
+        var actionText = Text(item.Action,11,FontWeights.Medium,LevelColor(item.Level),null,VerticalAlignment.Top);
+        actionText.TextWrapping=TextWrapping.Wrap;
+        actionText.VerticalAlignment=VerticalAlignment.Center;
+        Grid.SetColumn(actionText,2); grid.Children.Add(actionText);
         panel.Child = grid;
         return panel;
     }
